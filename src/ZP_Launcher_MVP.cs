@@ -246,7 +246,7 @@ namespace ZpLauncher
             string s = (Server ?? "").Trim();
             host = s; port = 27015;
             int i = s.LastIndexOf(':');
-            if (i > 0 && int.TryParse(s.Substring(i + 1), out int p)) { host = s.Substring(0, i); port = p; }
+            if (i >= 0 && int.TryParse(s.Substring(i + 1), out int p)) { host = s.Substring(0, i); port = p; }
             // An empty or port-only entry falls back to the local machine.
             if (host.Length == 0) host = "127.0.0.1";
         }
