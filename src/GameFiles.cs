@@ -16,20 +16,20 @@ namespace ZpLauncher
         // Skopíruje valve a cstrike z CS 1.6 – bez cl_dlls a dlls, tie patria enginu.
         public static void CopyFromFolder(string from, string gameDir, Action<CopyProgress> progress, CancellationToken ct)
         {
-            int root = from.TrimEnd('\\', '/').Length + 1;
+            int root = Path.GetFullPath(from).TrimEnd('\\', '/').Length + 1;
             var files = new[] { "valve", "cstrike" }
-                .SelectMany(d => Directory.GetFiles(Path.Combine(from, d), "*", SearchOption.AllDirectories))
-                .Where(f => !f.Substring(root).Split('\\', '/').Reverse().Skip(1)
+                .SelectMany(d => new DirectoryInfo(Path.Combine(from, d)).GetFiles("*", SearchOption.AllDirectories))
+                .Where(f => !Path.GetDirectoryName(f.FullName.Substring(root)).Split('\\', '/')
                     .Any(d => d.Equals("cl_dlls", StringComparison.OrdinalIgnoreCase) || d.Equals("dlls", StringComparison.OrdinalIgnoreCase)))
                 .ToList();
-            var p = new CopyProgress { FileCount = files.Count, Total = files.Sum(f => new FileInfo(f).Length) };
-            foreach (string f in files)
+            var p = new CopyProgress { FileCount = files.Count, Total = files.Sum(f => f.Length) };
+            foreach (var f in files)
             {
                 ct.ThrowIfCancellationRequested();
-                string rel = f.Substring(root), to = Path.Combine(gameDir, rel);
+                string rel = f.FullName.Substring(root), to = Path.Combine(gameDir, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to, true);
-                p.Files++; p.Done += new FileInfo(f).Length; p.Current = rel;
+                f.CopyTo(to, true);
+                p.Files++; p.Done += f.Length; p.Current = rel;
                 progress?.Invoke(p);
             }
         }

@@ -39,16 +39,16 @@ namespace ZpLauncher
             if (Payload.Exists)
             {
                 string root = Payload.Dir;
-                var files = Directory.GetFiles(root, "*", SearchOption.AllDirectories);
-                long total = files.Sum(f => new FileInfo(f).Length), done = 0;
-                foreach (string f in files)
+                var files = new DirectoryInfo(root).GetFiles("*", SearchOption.AllDirectories);
+                long total = files.Sum(f => f.Length), done = 0;
+                foreach (var f in files)
                 {
                     ct.ThrowIfCancellationRequested();
-                    string rel = f.Substring(root.Length + 1), to = Path.Combine(o.Dir, rel);
+                    string rel = f.FullName.Substring(root.Length + 1), to = Path.Combine(o.Dir, rel);
                     progress(rel.Replace('/', '\\'), total == 0 ? 1 : (double)done / total);
                     Directory.CreateDirectory(Path.GetDirectoryName(to));
-                    File.Copy(f, to, true);
-                    done += new FileInfo(f).Length;
+                    f.CopyTo(to, true);
+                    done += f.Length;
                 }
             }
             if (o.GameDataFrom != null)
