@@ -66,10 +66,10 @@ namespace ZpLauncher.Tests
             });
         }
 
-        // súbory z priečinka root
+        // súbory z priečinka root; '#' v adrese začína fragment (Mono ho na rozdiel od Windows pošle)
         public static TestWeb Folder(string root) => new TestWeb(r =>
         {
-            string f = Path.Combine(root, Uri.UnescapeDataString(r.Url.AbsolutePath).TrimStart('/'));
+            string f = Path.Combine(root, Uri.UnescapeDataString(r.RawUrl.Split('#')[0]).TrimStart('/'));
             return File.Exists(f) ? File.ReadAllBytes(f) : null;
         });
 

@@ -16,12 +16,12 @@ namespace ZpLauncher.Tests
         public async Task OutdatedGameFilesAreDownloaded()
         {
             string project = Temp.Project(), content = Path.Combine(project, "server", "content");
-            foreach (var f in new[] { "maps/zm_a.bsp", "models/v_knife.mdl", "sound/zp/a b.wav", "zp.wad" })
+            foreach (var f in new[] { "maps/zm_a.bsp", "models/v_knife.mdl", "sound/zp/a #1.wav", "zp.wad" })
                 Temp.Write(content, f, "obsah " + f);
             await new Publisher(new HostControl(project)).PublishGameFiles("Novinky", _ => { });
             Temp.Write(AppPaths.ModDir, "maps/zm_a.bsp", "obsah maps/zm_a.bsp");          // aktuálny
             Temp.Write(AppPaths.ModDir, "models/v_knife.mdl", "starý");                   // iná veľkosť
-            Temp.Write(AppPaths.ModDir, "sound/zp/a b.wav", "obsah sound/zp/X b.wav");    // rovnaká veľkosť, iný obsah
+            Temp.Write(AppPaths.ModDir, "sound/zp/a #1.wav", "obsah sound/zp/X #1.wav");    // rovnaká veľkosť, iný obsah
 
             using (var web = TestWeb.Folder(Path.Combine(project, "web", "public")))
             {
@@ -29,13 +29,13 @@ namespace ZpLauncher.Tests
                 var m = await Updater.Fetch(url);
                 Assert.Equal("Novinky", m.News);
                 var todo = Updater.Outdated(m);
-                Assert.Equal(new[] { "models/v_knife.mdl", "sound/zp/a b.wav", "zp.wad" }, todo.Select(f => f.Path).OrderBy(p => p, StringComparer.Ordinal));
+                Assert.Equal(new[] { "models/v_knife.mdl", "sound/zp/a #1.wav", "zp.wad" }, todo.Select(f => f.Path).OrderBy(p => p, StringComparer.Ordinal));
                 long done = -1, total = 0;
                 await Updater.DownloadFiles(url, todo, (d, t, name) => { lock (todo) { done = d; total = t; } }, CancellationToken.None);
                 Assert.Equal(todo.Sum(f => f.Size), total);
                 Assert.Equal(total, done);
                 Assert.Empty(Updater.Outdated(m));
-                Assert.Equal("obsah sound/zp/a b.wav", File.ReadAllText(Path.Combine(AppPaths.ModDir, "sound", "zp", "a b.wav")));
+                Assert.Equal("obsah sound/zp/a #1.wav", File.ReadAllText(Path.Combine(AppPaths.ModDir, "sound", "zp", "a #1.wav")));
             }
         }
 
