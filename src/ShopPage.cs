@@ -127,16 +127,17 @@ namespace ZpLauncher
 
         string Api { get { return s.EffectiveUpdateUrl.TrimEnd('/') + "/api/"; } }
 
-        // Jedna neúspešná požiadavka nesmie hneď ukázať používateľovi „chybu“ —
+        // Jedna neúspešná požiadavka GET nesmie hneď ukázať používateľovi „chybu“ —
         // po chvíli sa raz zopakuje.
         async Task<Dictionary<string, object>> Call(string path, object body = null)
         {
-            // A first failure caused by a network error or timeout (TaskCanceledException is also
-            // what an HttpClient timeout raises) is retried once after 1.5 s; the second attempt's
-            // exception propagates to the caller. Non-success status codes do not throw here, so
-            // they are never retried.
+            // A first failure of a GET caused by a network error or timeout (TaskCanceledException
+            // is also what an HttpClient timeout raises) is retried once after 1.5 s; the second
+            // attempt's exception propagates to the caller. A POST (buy, select, login, register)
+            // may already have reached the server, so it is never sent twice. Non-success status
+            // codes do not throw here, so they are never retried.
             try { return await CallOnce(path, body); }
-            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            catch (Exception ex) when (body == null && (ex is HttpRequestException || ex is TaskCanceledException))
             {
                 await Task.Delay(1500);
                 return await CallOnce(path, body);
