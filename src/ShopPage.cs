@@ -25,9 +25,9 @@ namespace ZpLauncher
         readonly Settings s;
         readonly StackPanel root = new StackPanel { Margin = new Thickness(0, 0, 14, 0) };
         readonly StackPanel accountBox = new StackPanel();
-        readonly WrapPanel grid = new WrapPanel();
-        readonly WrapPanel pgrid = new WrapPanel();
-        readonly WrapPanel ugrid = new WrapPanel();
+        readonly WrapPanel weaponsGrid = new WrapPanel();
+        readonly WrapPanel charsGrid = new WrapPanel();
+        readonly WrapPanel upgGrid = new WrapPanel();
         readonly StackPanel weaponsBox = new StackPanel();
         readonly StackPanel charsBox = new StackPanel();
         readonly StackPanel upgBox = new StackPanel();
@@ -98,21 +98,21 @@ namespace ZpLauncher
             tabs.Children.Add(tabUpg);
             root.Children.Add(tabs);
 
-            weaponsBox.Children.Add(grid);
+            weaponsBox.Children.Add(weaponsGrid);
             charsBox.Children.Add(new TextBlock
             {
                 Text = "Ako vyzeráš ty, keď si človek (CT). Zombíci a špeciálne triedy (Survivor, Predátor…) majú svoje modely.",
                 Style = St("Hint"), Margin = new Thickness(0, 0, 0, 12),
                 TextWrapping = TextWrapping.Wrap
             });
-            charsBox.Children.Add(pgrid);
+            charsBox.Children.Add(charsGrid);
             upgBox.Children.Add(new TextBlock
             {
                 Text = "Vylepšenia špeciálnych tried. Platia, keď v hre hráš za tú triedu – netreba ich vyberať.",
                 Style = St("Hint"), Margin = new Thickness(0, 0, 0, 12),
                 TextWrapping = TextWrapping.Wrap
             });
-            upgBox.Children.Add(ugrid);
+            upgBox.Children.Add(upgGrid);
             root.Children.Add(weaponsBox);
             root.Children.Add(charsBox);
             root.Children.Add(upgBox);
@@ -229,16 +229,16 @@ namespace ZpLauncher
         {
             accountBox.Children.Clear();
             if (me == null) LoginForm(); else AccountInfo();
-            grid.Children.Clear();
-            pgrid.Children.Clear();
-            ugrid.Children.Clear();
+            weaponsGrid.Children.Clear();
+            charsGrid.Children.Clear();
+            upgGrid.Children.Clear();
             // Weapons are taken in order of first appearance and items stay in server order within
             // each. player and predskin go to the characters tab; predator, upgrade and gloves go
             // to the upgrades tab; everything else goes to the weapons tab.
             foreach (var w in items.Select(i => i.weapon).Distinct())
                 foreach (var it in items.Where(i => i.weapon == w))
-                    (w == "player" || w == "predskin" ? pgrid
-                        : w == "predator" || w == "upgrade" || w == "gloves" ? ugrid : grid)
+                    (w == "player" || w == "predskin" ? charsGrid
+                        : w == "predator" || w == "upgrade" || w == "gloves" ? upgGrid : weaponsGrid)
                         .Children.Add(Card(it));
         }
 
@@ -418,8 +418,8 @@ namespace ZpLauncher
                 Background = new LinearGradientBrush((Color)Application.Current.Resources["CCardHi"],
                     (Color)Application.Current.Resources["CPanel"], 0)
             };
-            var band_text = new Grid();
-            band_text.Children.Add(new TextBlock
+            var bandGrid = new Grid();
+            bandGrid.Children.Add(new TextBlock
             {
                 Text = "\uE7FC", FontFamily = new FontFamily("Segoe MDL2 Assets"),
                 FontSize = 30, Foreground = R("AccentDark"), HorizontalAlignment = HorizontalAlignment.Left,
@@ -441,13 +441,13 @@ namespace ZpLauncher
                 // download fails, the glyph stays.
                 img.DownloadCompleted += (_, __) =>
                 {
-                    if (band_text.Children.Count > 0)
-                        band_text.Children[0].Visibility = Visibility.Collapsed;
+                    if (bandGrid.Children.Count > 0)
+                        bandGrid.Children[0].Visibility = Visibility.Collapsed;
                 };
-                band_text.Children.Add(iv);
+                bandGrid.Children.Add(iv);
             }
             catch { }
-            band_text.Children.Add(new TextBlock
+            bandGrid.Children.Add(new TextBlock
             {
                 Text = it.weapon == "predskin" ? "skin Predátora"
                     : charSkin ? "postava CT"
@@ -459,7 +459,7 @@ namespace ZpLauncher
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 10, 6)
             });
-            band.Child = band_text;
+            band.Child = bandGrid;
             st.Children.Add(band);
             st.Children.Add(new TextBlock
             {
