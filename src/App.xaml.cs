@@ -642,9 +642,9 @@ namespace ZpLauncher
                 b.Click += (s, a) => w.Close();
                 row.Children.Add(b);
             }
-            var ok2 = new System.Windows.Controls.Button { Content = ok, MinWidth = 96, Style = (Style)Application.Current.Resources["BtnPrimary"], IsDefault = true, Margin = new Thickness(0, 0, 0, 8) };
-            ok2.Click += (s, a) => { result = true; w.Close(); };
-            row.Children.Add(ok2);
+            var okBtn = new System.Windows.Controls.Button { Content = ok, MinWidth = 96, Style = (Style)Application.Current.Resources["BtnPrimary"], IsDefault = true, Margin = new Thickness(0, 0, 0, 8) };
+            okBtn.Click += (s, a) => { result = true; w.Close(); };
+            row.Children.Add(okBtn);
             stack.Children.Add(row);
             card.Child = stack;
             // The border has no title bar, so dragging the card moves the window.

@@ -172,10 +172,9 @@ namespace ZpLauncher
                 if (int.TryParse(diff, out var df)) DiffSlider.Value = df;
                 foreach (var sw in new[] { SwHide, SwFreeze, SwIgnore, SwChat, SwBack, SwLearn, SwLearnP })
                 {
-                    var box = sw;
                     var v = Rcon.CvarValue(await rcon.SendAsync((string)sw.Tag));
                     // Any non-empty value other than "0" counts as on.
-                    box.IsChecked = v != null && v != "0" && v.Length > 0;
+                    sw.IsChecked = v != null && v != "0" && v.Length > 0;
                 }
                 QuotaVal.Text = ((int)QuotaSlider.Value).ToString();
                 // DiffSlider is bounded 0–4, so the index stays within the five names.

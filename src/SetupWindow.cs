@@ -48,8 +48,7 @@ namespace ZpLauncher
 
         private static string PickFolder(string start)
         {
-            var dialog = new System.Windows.Forms.FolderBrowserDialog { SelectedPath = start ?? "", ShowNewFolderButton = true };
-            using (dialog)
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog { SelectedPath = start ?? "", ShowNewFolderButton = true })
             {
                 return dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dialog.SelectedPath : null;
             }
@@ -62,8 +61,8 @@ namespace ZpLauncher
             if (p == null) return;
             // If the user picks the "ZP Launcher" folder itself, no extra level is added. A folder
             // like D:\Games becomes D:\Games\ZP Launcher.
-            if (!Path.GetFileName(p).Equals("ZP Launcher", StringComparison.OrdinalIgnoreCase))
-                p = Path.Combine(p, "ZP Launcher");
+            if (!Path.GetFileName(p).Equals(AppPaths.AppName, StringComparison.OrdinalIgnoreCase))
+                p = Path.Combine(p, AppPaths.AppName);
             DirBox.Text = p;
         }
 
