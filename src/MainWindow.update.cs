@@ -42,8 +42,8 @@ namespace ZpLauncher
                 lastManifest = m;
                 if (!string.IsNullOrWhiteSpace(m.News)) NewsText.Text = m.News.Trim();
                 if (onlyFetch) { ShowLocalState(m, null); return; }
-                // Launcher updates take priority. The app shuts down right after, presumably so
-                // the new exe can replace this one, and game files wait until the next start.
+                // Launcher updates take priority. The new exe has then already been started with
+                // --updated, so this one shuts down and game files wait for that start.
                 if (Updater.LauncherIsNewer(m))
                 {
                     SetUpdate("Sťahujem nový launcher " + m.Launcher.Version + "…", 0);
